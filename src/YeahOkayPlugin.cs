@@ -281,6 +281,11 @@ namespace YeahOkay
                 // soon as the game has loaded the Duck.
                 Clone.EnsureBuilt();
 
+                if (Input.GetKeyDown(KeyCode.F6))
+                    Log.LogInfo(DebugSpawn());
+                if (Input.GetKeyDown(KeyCode.F7))
+                    Log.LogInfo(DebugKill());
+
                 LevelGenerator level = LevelGenerator.Instance;
                 if (level == null)
                 {

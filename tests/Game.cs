@@ -1,0 +1,55 @@
+/*
+ * Starts the plug-in as BepInEx does, on a new level, with its .cfg in a fresh folder. The
+ * template is built once, with the default settings, before the first test.
+ */
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+using YeahOkay;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+internal static class Game
+{
+    static GameObject _manager;
+
+    static Game() => Start();
+
+    internal static PlayerAvatar Start(string cfg = "", bool inRoom = false, bool master = true, bool duck = true)
+    {
+        if (_manager) Object.DestroyImmediate(_manager);
+        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+        Directory.CreateDirectory("BepInEx/config");
+        File.WriteAllText("BepInEx/config/" + YeahOkayPlugin.Guid + ".cfg", cfg);
+        (ChaosLink.Active, ChaosLink.Multiplier) = (false, 1f);
+        YeahOkayPlugin.Clips.Clear();
+        ManualLogSource.Lines.Clear();
+        UnityEngine.Random.InitState(1);
+        PlayerAvatar player = Host.LoadLevel(false, inRoom, master, duck);
+        _manager = new GameObject("BepInEx_Manager");
+        Object.DontDestroyOnLoad(_manager);
+        _manager.AddComponent<YeahOkayPlugin>();
+        Host.Frame();
+        return player;
+    }
+
+    internal static bool Logged(string text) => ManualLogSource.Lines.Any(l => l.Contains(text));
+
+    internal static void Press(KeyCode key)
+    {
+        Host.Press(key);
+        Host.Frame();
+    }
+
+    // F6, then the few seconds the game takes to spawn him.
+    internal static JasonBrain Spawn()
+    {
+        Press(KeyCode.F6);
+        Host.Run(4f);
+        return JasonBrain.All.Single(b => b.Alive);
+    }
+
+    internal static Vector3 Position(JasonBrain jason) => jason.parent.GetComponentInChildren<EnemyRigidbody>().transform.position;
+}
