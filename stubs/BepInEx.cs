@@ -9,7 +9,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -46,11 +45,12 @@ namespace BepInEx.Configuration
     {
         readonly string _path;
         readonly Dictionary<string, string> _fromFile = new Dictionary<string, string>();
-        readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        readonly List<(string section, string text)> _entries = new List<(string, string)>();
 
         public ConfigFile(string configPath)
         {
             _path = configPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
             string section = "";
             if (File.Exists(_path))
                 foreach (string line in File.ReadAllLines(_path).Select(l => l.Trim()))
@@ -65,67 +65,41 @@ namespace BepInEx.Configuration
         // The file's value wins over the default; the file is then written back with every entry.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            ConfigEntry<T> entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
+            ConfigEntry<T> entry = new ConfigEntry<T>(defaultValue, configDescription);
             if (_fromFile.TryGetValue(section + "." + key, out string text))
                 try
                 {
                     entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
                 }
                 catch (FormatException) { }
-            _entries.Add(entry);
-            Save();
+            _entries.Add((section, "## " + configDescription.Description + "\n# Default value: " + Text(defaultValue) + "\n" +
+                (configDescription.AcceptableValues != null ? "# Acceptable value range: " + configDescription.AcceptableValues + "\n" : "") +
+                key + " = " + Text(entry.Value) + "\n"));
+            File.WriteAllText(_path, string.Concat(_entries.GroupBy(e => e.section)
+                .Select(g => "[" + g.Key + "]\n\n" + string.Join("\n", g.Select(e => e.text)) + "\n")));
             return entry;
-        }
-
-        void Save()
-        {
-            StringBuilder sb = new StringBuilder();
-            foreach (IGrouping<string, ConfigEntryBase> section in _entries.GroupBy(e => e.Section))
-            {
-                sb.AppendLine("[" + section.Key + "]").AppendLine();
-                foreach (ConfigEntryBase e in section)
-                {
-                    sb.AppendLine("## " + e.Description.Description);
-                    sb.AppendLine("# Default value: " + Text(e.DefaultValue));
-                    if (e.Description.AcceptableValues is AcceptableValueBase range)
-                        sb.AppendLine("# Acceptable value range: " + range);
-                    sb.AppendLine(e.Key + " = " + Text(e.BoxedValue)).AppendLine();
-                }
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            File.WriteAllText(_path, sb.ToString());
         }
 
         static string Text(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
-    public abstract class ConfigEntryBase
+    public sealed class ConfigEntry<T>
     {
-        protected ConfigEntryBase(string section, string key, object defaultValue, ConfigDescription description) =>
-            (Section, Key, DefaultValue, Description) = (section, key, defaultValue, description);
-
-        public string Section { get; }
-        public string Key { get; }
-        public object DefaultValue { get; }
-        public ConfigDescription Description { get; }
-        public abstract object BoxedValue { get; }
-    }
-
-    public sealed class ConfigEntry<T> : ConfigEntryBase
-    {
+        readonly ConfigDescription _description;
         T _value;
 
-        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
-            : base(section, key, defaultValue, description) => Value = defaultValue;
+        internal ConfigEntry(T defaultValue, ConfigDescription description)
+        {
+            _description = description;
+            Value = defaultValue;
+        }
 
         // Kept inside the acceptable range, if the entry has one.
         public T Value
         {
             get => _value;
-            set => _value = Description.AcceptableValues is AcceptableValueBase range ? (T)range.Clamp(value) : value;
+            set => _value = _description.AcceptableValues is AcceptableValueBase range ? (T)range.Clamp(value) : value;
         }
-
-        public override object BoxedValue => Value;
     }
 
     public class ConfigDescription

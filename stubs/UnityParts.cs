@@ -246,10 +246,7 @@ namespace UnityEngine.AI
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation
-    {
-        public bool isDone => true;
-    }
+    public class UnityWebRequestAsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {

@@ -15,9 +15,13 @@ internal static class Game
 {
     static GameObject _manager;
 
-    static Game() => Start();
+    static Game()
+    {
+        Start();
+        Host.Frame();
+    }
 
-    internal static PlayerAvatar Start(string cfg = "", bool inRoom = false, bool master = true, bool duck = true)
+    internal static PlayerAvatar Start(string cfg = "", bool inRoom = false, bool master = true, bool duck = true, bool shop = false)
     {
         if (_manager) Object.DestroyImmediate(_manager);
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
@@ -27,15 +31,15 @@ internal static class Game
         YeahOkayPlugin.Clips.Clear();
         ManualLogSource.Lines.Clear();
         UnityEngine.Random.InitState(1);
-        PlayerAvatar player = Host.LoadLevel(false, inRoom, master, duck);
+        PlayerAvatar player = Host.LoadLevel(shop, inRoom, master, duck);
         _manager = new GameObject("BepInEx_Manager");
         Object.DontDestroyOnLoad(_manager);
         _manager.AddComponent<YeahOkayPlugin>();
-        Host.Frame();
         return player;
     }
 
-    internal static bool Logged(string text) => ManualLogSource.Lines.Any(l => l.Contains(text));
+    internal static bool Logged(string text) => Count(text) > 0;
+    internal static int Count(string text) => ManualLogSource.Lines.Count(l => l.Contains(text));
 
     internal static void Press(KeyCode key)
     {
