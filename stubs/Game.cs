@@ -166,7 +166,7 @@ public class Enemy : MonoBehaviour
     public void EnemyTeleported(Vector3 teleportPosition) => _body.transform.position = teleportPosition;
 }
 
-// Walks in a straight line toward its destination at its speed.
+// Walks in a straight line toward its destination at its speed, unless its enemy is stunned.
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     public float speed = 2f;
@@ -180,7 +180,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
 
     void Update()
     {
-        if (!(_destination is Vector3 d)) return;
+        if (!(_destination is Vector3 d) || GetComponent<Enemy>().IsStunned()) return;
         transform.position = Vector3.MoveTowards(transform.position, d, speed * Time.deltaTime);
         if ((transform.position - d).sqrMagnitude < 1e-6f) _destination = null;
     }

@@ -55,5 +55,25 @@ internal static class Game
         return JasonBrain.All.Single(b => b.Alive);
     }
 
+    // Spawns him while the player is out of play, then puts both where the test wants them.
+    internal static JasonBrain Meet(Vector3 jasonAt, Vector3 playerAt, string cfg = "", bool inRoom = false)
+    {
+        PlayerAvatar player = Start(cfg, inRoom);
+        player.isDisabled = true;
+        JasonBrain jason = Spawn();
+        Place(jason, jasonAt);
+        player.transform.position = playerAt;
+        player.isDisabled = false;
+        return jason;
+    }
+
+    internal static void Place(JasonBrain jason, Vector3 at)
+    {
+        EnemyNavMeshAgent agent = jason.GetComponent<EnemyNavMeshAgent>();
+        agent.ResetPath();
+        agent.Warp(at, true);
+        jason.parent.GetComponentInChildren<EnemyRigidbody>().transform.position = at;
+    }
+
     internal static Vector3 Position(JasonBrain jason) => jason.parent.GetComponentInChildren<EnemyRigidbody>().transform.position;
 }
