@@ -72,9 +72,7 @@ namespace BepInEx.Configuration
                     entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
                 }
                 catch (FormatException) { }
-            _entries.Add((section, "## " + configDescription.Description + "\n# Default value: " + Text(defaultValue) + "\n" +
-                (configDescription.AcceptableValues != null ? "# Acceptable value range: " + configDescription.AcceptableValues + "\n" : "") +
-                key + " = " + Text(entry.Value) + "\n"));
+            _entries.Add((section, "## " + configDescription.Description + "\n# Default value: " + Text(defaultValue) + "\n" + key + " = " + Text(entry.Value) + "\n"));
             File.WriteAllText(_path, string.Concat(_entries.GroupBy(e => e.section)
                 .Select(g => "[" + g.Key + "]\n\n" + string.Join("\n", g.Select(e => e.text)) + "\n")));
             return entry;
@@ -125,8 +123,6 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-        public override string ToString() => "From " + MinValue + " to " + MaxValue;
     }
 }
 

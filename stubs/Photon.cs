@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others }
+    public enum RpcTarget { Others }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }
@@ -48,7 +48,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             foreach (PhotonView view in UnityEngine.Object.FindObjectsOfType<PhotonView>())
-                if (view.ViewID == ViewID && (view != this || target == RpcTarget.All))
+                if (view.ViewID == ViewID && view != this)
                     foreach (MonoBehaviour mb in view.GetComponents<MonoBehaviour>())
                         if (mb.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) is MethodInfo m &&
                             m.IsDefined(typeof(PunRPC)))

@@ -191,9 +191,10 @@ public class BrainTests
             high = System.Math.Max(high, sprite.transform.localPosition.y);
         }
         Assert.True(high - low > 0.05f);
-        Vector3 away = sprite.transform.position - Camera.main.transform.position, facing = sprite.transform.rotation * new Vector3(0f, 0f, 1f);
-        Assert.Equal(0f, facing.x * away.z - facing.z * away.x, 3);
-        Assert.Equal((0f, 1f), ((float)System.Math.Round(facing.y, 3), (float)System.Math.Round((sprite.transform.rotation * Vector3.up).y, 3)));
+        Vector3 away = sprite.transform.position - Camera.main.transform.position;
+        away.y = 0f;
+        Assert.Equal(0f, Vector3.Distance(sprite.transform.rotation * new Vector3(0f, 0f, 1f), away.normalized), 3);
+        Assert.Equal(1f, (sprite.transform.rotation * Vector3.up).y, 3);
     }
 
     [Fact]

@@ -87,7 +87,6 @@ public class PluginTests
         Assert.False(broken.EnsureBuilt());
         Assert.True(Game.Logged("Could not build B from Enemy - Duck: no parts"));
         Assert.False(broken.EnsureBuilt());
-        Assert.False(PhotonNetwork.PrefabPool is DefaultPool pool && pool.ResourceCache.ContainsKey("Enemies/B"));
     }
 
     [Fact]

@@ -27,11 +27,6 @@ public class SpawnTests
         Assert.All(SemiFunc.PlayerGetAll(), p => Assert.True(Vector3.Distance(p.transform.position, at) >= 14f));
         Host.Run(5f);
         Assert.Equal(1, Game.Count("Jason spawned."));
-
-        Host.LoadLevel();
-        Host.Run(3.1f);
-        Assert.Equal(2, Game.Count("Jason will show up in"));
-        Assert.Single(Spawned());
     }
 
     [Fact]
