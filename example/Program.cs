@@ -36,7 +36,7 @@ for (int frame = 1; frame <= frames; frame++)
 
     JasonBrain jason = JasonBrain.All.FirstOrDefault();
     string status = jason == null ? "not out"
-        : $"at {jason.GetComponentInParent<EnemyParent>().GetComponentInChildren<EnemyRigidbody>().transform.position}, " +
+        : $"at {jason.parent.GetComponentInChildren<EnemyRigidbody>().transform.position}, " +
           $"health {jason.health.healthCurrent}/{jason.health.health}{(jason.Alive ? "" : " (not spawned)")}, " +
           $"following {(target.GetValue(jason) is PlayerAvatar p ? p.playerName : "nobody")}";
     Console.WriteLine($"[{frame / Host.Fps:0}s] Jason {status}{(said.Count > 0 ? ", said " + string.Join(", ", said) : "")}");

@@ -171,6 +171,9 @@ public class EnemyNavMeshAgent : MonoBehaviour
 {
     public float speed = 2f;
     Vector3? _destination;
+    Enemy _enemy;
+
+    void Awake() => _enemy = GetComponent<Enemy>();
 
     public void OverrideAgent(float speed, float acceleration, float time) => this.speed = speed;
     public void SetDestination(Vector3 position) => _destination = position;
@@ -180,7 +183,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
 
     void Update()
     {
-        if (!(_destination is Vector3 d) || GetComponent<Enemy>().IsStunned()) return;
+        if (!(_destination is Vector3 d) || _enemy.IsStunned()) return;
         transform.position = Vector3.MoveTowards(transform.position, d, speed * Time.deltaTime);
         if ((transform.position - d).sqrMagnitude < 1e-6f) _destination = null;
     }
