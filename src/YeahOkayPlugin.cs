@@ -453,8 +453,8 @@ namespace YeahOkay
             Vector3 dir = point - cam.transform.position;
             float dist = dir.magnitude;
             // The ray stops 0.3 m short of the point so the target's own collider is not hit; any
-            // other non-player hit blocks the view, and hitting a player does not.
-            if (Physics.Raycast(cam.transform.position, dir / dist, out RaycastHit hit, dist - 0.3f, ~0, QueryTriggerInteraction.Ignore))
+            // other non-player hit on the line blocks the view, and hitting a player does not.
+            foreach (RaycastHit hit in Physics.RaycastAll(cam.transform.position, dir / dist, dist - 0.3f, ~0, QueryTriggerInteraction.Ignore))
                 if (hit.collider.GetComponentInParent<PlayerAvatar>() == null)
                     return false;
             return true;
