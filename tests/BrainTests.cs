@@ -125,7 +125,7 @@ public class BrainTests
         Host.Run(0.3f);
         Game.Place(jason, far);
         Host.Run(1f);
-        Assert.InRange(Vector3.Distance(Game.Position(jason), far), 3.3f, 4.4f);
+        Assert.InRange(Vector3.Distance(Game.Position(jason), far), 4f, 4.4f);
 
         // A player in front of the camera does not hide the wall behind him.
         Host.AddPlayer("Other", new Vector3(0f, 0f, -9f));
