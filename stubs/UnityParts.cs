@@ -193,16 +193,12 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo)
         {
-            RaycastHit[] hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            RaycastHit[] hits = RaycastAll(start, end - start, (end - start).magnitude);
             hitInfo = hits.OrderBy(h => h.distance).FirstOrDefault();
             return hits.Length > 0;
         }
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) =>
-            Raycast(start, end - start, out hitInfo, (end - start).magnitude);
     }
 }
 
