@@ -201,7 +201,7 @@ namespace YeahOkay
             float h = Height.Value;
             // Width follows the sprite's aspect ratio: a 256x512 image at Height 0.5 gives w =
             // 0.25, and with no sprite w = 0.3.
-            float w = Sprite != null ? h * Sprite.width / (float)Sprite.height : h * 0.6f;
+            float w = Sprite != null ? h * Sprite.width / Sprite.height : h * 0.6f;
 
             // Nothing of the Duck's body is needed, so it is all replaced with our sprite.
             Vector3 center = EnemyClone.ReplaceBodyCollider(body, new Vector3(w * 0.8f, h * 0.95f, 0.3f), out _);
