@@ -454,7 +454,7 @@ namespace YeahOkay
             float dist = dir.magnitude;
             // The ray stops 0.3 m short of the point so the target's own collider is not hit; any
             // other non-player hit on the line blocks the view, and hitting a player does not.
-            foreach (RaycastHit hit in Physics.RaycastAll(cam.transform.position, dir / dist, dist - 0.3f, ~0, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(cam.transform.position, dir / dist, dist - 0.3f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
                 if (hit.collider.GetComponentInParent<PlayerAvatar>() == null)
                     return false;
             return true;
