@@ -8,8 +8,7 @@
  * OnDestroy, so the stock duck logic and the brain never both run.
  */
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
+using System.Reflection;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
@@ -456,11 +455,11 @@ namespace YeahOkay
         /// </summary>
         static readonly string[] Skip = { "Update", "FixedUpdate", "OnVision", "OnInvestigate", "OnHurt", "OnGrabbed", "OnObjectHurt", "TargetPositionLogic", "IdleBreakerSet" };
 
-        static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (string name in Skip)
             {
-                System.Reflection.MethodInfo m = AccessTools.DeclaredMethod(typeof(EnemyDuck), name);
+                MethodInfo m = AccessTools.DeclaredMethod(typeof(EnemyDuck), name);
                 if (m != null) yield return m;
             }
         }
