@@ -19,6 +19,7 @@ using HarmonyLib;
 using Photon.Pun;
 using Networking = UnityEngine.Networking;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace YeahOkay
 {
@@ -370,10 +371,9 @@ namespace YeahOkay
                 if (point == null || point.Truck)
                     continue;
 
-                UnityEngine.AI.NavMeshHit hit;
                 // Snaps the point to the NavMesh within 2 m and discards it if there is no NavMesh
                 // nearby.
-                if (!UnityEngine.AI.NavMesh.SamplePosition(point.transform.position, out hit, 2f, UnityEngine.AI.NavMesh.AllAreas))
+                if (!NavMesh.SamplePosition(point.transform.position, out NavMeshHit hit, 2f, NavMesh.AllAreas))
                     continue;
 
                 bool tooClose = false;
