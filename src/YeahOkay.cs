@@ -254,8 +254,7 @@ namespace YeahOkay
 
             // RaycastAll hits come back unordered, so any collider on the line that belongs to
             // neither this enemy nor a player blocks sight. Triggers are ignored.
-            RaycastHit[] hits = Physics.RaycastAll(eye, d / dist, dist, Physics.AllLayers, QueryTriggerInteraction.Ignore);
-            foreach (RaycastHit hit in hits)
+            foreach (RaycastHit hit in Physics.RaycastAll(eye, d / dist, dist, Physics.AllLayers, QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider.GetComponentInParent<EnemyParent>() == parent) continue;
                 if (hit.collider.GetComponentInParent<PlayerAvatar>() != null) continue;

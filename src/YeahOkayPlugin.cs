@@ -218,8 +218,7 @@ namespace YeahOkay
             sprite.transform.localPosition = center + new Vector3(0f, h * 0.5f, 0f);
             sprite.transform.localScale = new Vector3(w, h, 1f);
             Renderer r = sprite.GetComponent<Renderer>();
-            Material mat = new Material(Shader.Find("Sprites/Default")) { mainTexture = Sprite };
-            r.sharedMaterial = mat;
+            r.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { mainTexture = Sprite };
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.receiveShadows = false;
 
