@@ -206,7 +206,7 @@ namespace YeahOkay
 
         void UpdateFollow()
         {
-            _agent.OverrideAgent(YeahOkayPlugin.ChaseSpeed.Value, 30f, 0.3f);
+            _agent.OverrideAgent(YeahOkayPlugin.FollowSpeed.Value, 30f, 0.3f);
 
             Vector3 target = _target.playerTransform != null ? _target.playerTransform.position : _target.transform.position;
             // Only horizontal distance counts, so a floor above or below the player does not add

@@ -50,7 +50,7 @@ namespace YeahOkay
         internal static ConfigEntry<float> GrabForceNeeded;
         internal static ConfigEntry<float> ImpactDamage;
         internal static ConfigEntry<float> WanderSpeed;
-        internal static ConfigEntry<float> ChaseSpeed;
+        internal static ConfigEntry<float> FollowSpeed;
         internal static ConfigEntry<float> SpotRange;
         internal static ConfigEntry<float> NoticeRange;
         internal static ConfigEntry<float> FollowDistance;
@@ -119,7 +119,7 @@ namespace YeahOkay
                 "Scales the extra damage from thrown objects and slams (fallback in case the game's own damage doesn't land). 0 = off.");
             Height = Config.Bind("Guy", "Height", 0.5f, "How tall he is, in metres. Really small.");
             WanderSpeed = Config.Bind("Guy", "WanderSpeed", 1.6f, "Speed while he hasn't found anyone yet.");
-            ChaseSpeed = Config.Bind("Guy", "FollowSpeed", 4.2f, "Speed once he is following someone. Walking is about 3-4, sprinting about 7.");
+            FollowSpeed = Config.Bind("Guy", "FollowSpeed", 4.2f, "Speed once he is following someone. Walking is about 3-4, sprinting about 7.");
             SpotRange = Config.Bind("Guy", "SpotRange", 16f, "He notices a player he can see within this many metres.");
             NoticeRange = Config.Bind("Guy", "NoticeRange", 3.5f, "He notices a player through walls this close.");
             FollowDistance = Config.Bind("Guy", "FollowDistance", 1.3f, "How close he stands next to the player he follows.");
